@@ -39,9 +39,10 @@ public sealed class Session : IDisposable
         EnemyParent parent = body.AddComponent<EnemyParent>(); parent.enemyName = name;
         Enemy enemy = body.AddComponent<Enemy>(); enemy.CenterTransform = body.transform; parent.Enemy = enemy;
         body.AddComponent<Collider>().bounds = new Bounds(at + Vector3.up * .5f, new Vector3(1, 2, 1));
-        body.AddComponent<PhotonView>().ViewID = 1001 + Enemies.Count;
+        int view = 1001 + Enemies.Count;
+        body.AddComponent<PhotonView>().ViewID = view;
         EnemyHealth health = body.AddComponent<EnemyHealth>(); health.health = hp; enemy.Health = health;
-        Enemies[1001 + Enemies.Count] = health;
+        Enemies[view] = health;
         EnemyDirector.instance.enemiesSpawned.Add(parent);
         health.OnSpawn();
         return health;
@@ -88,10 +89,12 @@ public sealed class Session : IDisposable
         if (host || nm) hostToken = Announce(host ? 2 : 1);
     }
 
+    private static string OwnToken => (string)PhotonNetwork.LocalPlayer.CustomProperties[Capability] ?? "";
+    private static string Scope => OwnToken.Contains('|') ? OwnToken[..OwnToken.LastIndexOf('|')] : "";
+
     private static string Announce(int actor)
     {
-        string own = (string)PhotonNetwork.LocalPlayer.CustomProperties[Capability];
-        string token = own[..own.LastIndexOf('|')] + "|" + Guid.NewGuid().ToString("N");
+        string token = Scope + "|" + Guid.NewGuid().ToString("N");
         PhotonNetwork.CurrentRoom.Players[actor].SetCustomProperties(new Hashtable { [Capability] = token });
         return token;
     }
@@ -99,8 +102,7 @@ public sealed class Session : IDisposable
     /// <summary>As a guest, an event from the master to this player's token; each row holds the fields EnemyState.Encode writes.</summary>
     public void Receive(int sequence, params object[] rows)
     {
-        string own = (string)PhotonNetwork.LocalPlayer.CustomProperties[Capability] ?? "";
-        object[] data = { Capability, own, hostToken, own.Contains('|') ? own[..own.LastIndexOf('|')] : "", sequence, rows };
+        object[] data = { Capability, OwnToken, hostToken, Scope, sequence, rows };
         PhotonNetwork.Receive(new EventData { Code = Code, Sender = PhotonNetwork.MasterClient?.ActorNumber ?? 0, CustomData = data });
     }
 
