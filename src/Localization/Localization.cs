@@ -11,7 +11,7 @@ namespace Welvavia.REPO.Localization
         /// thread-static, a Capture on one thread never switches the language other threads see.
         /// </summary>
         [ThreadStatic] private static string captureLanguage;
-        internal static string Language { get { return captureLanguage ?? Welvavia.REPO.Core.CoreApi.Language; } }
+        internal static string Language { get { return captureLanguage ?? CoreApi.Language; } }
         /// <summary>
         /// Any language other than "de" gets English. The lookup is keyed by the German source text
         /// itself.
