@@ -177,11 +177,11 @@ namespace Welvavia.REPO.EnemyInfo
         {
             // Max is at least 1 and dead includes zero health, which keeps every row within what
             // Decode accepts.
-            int hp = Math.Max(0, Hp(t.Health)), max = Math.Max(1, t.Health.health), dead = Dead(t.Health) || hp == 0 ? 1 : 0;
+            int hp = Math.Max(0, Hp(t.Health)), max = Math.Max(1, t.Health.health); bool dead = Dead(t.Health) || hp == 0;
             if (t.View) t.ViewId = t.View.ViewID;
             if (t.Center) t.Position = t.Center.position;
-            if (!t.Known || t.Hp != hp || t.Max != max || t.Dead != (dead == 1)) { t.Dirty = true; t.VisibleUntil = Time.unscaledTime + plugin.HealthDuration; }
-            t.RetainUntil = Time.unscaledTime + 2; t.Known = true; t.Hp = hp; t.Max = max; t.Dead = dead == 1;
+            if (!t.Known || t.Hp != hp || t.Max != max || t.Dead != dead) { t.Dirty = true; t.VisibleUntil = Time.unscaledTime + plugin.HealthDuration; }
+            t.RetainUntil = Time.unscaledTime + 2; t.Known = true; t.Hp = hp; t.Max = max; t.Dead = dead;
         }
         internal void Tick()
         {
