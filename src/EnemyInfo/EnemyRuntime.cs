@@ -267,7 +267,6 @@ namespace Welvavia.REPO.EnemyInfo
             if (hostToken != nonce) { hostToken = nonce; inbox.Clear(); foreach (EnemyTrack known in Tracks.Values) known.Known = false; }
             // lastPacket moves only when a batch is accepted.
             if (inbox.Apply(sequence, rows, (s, damage) => { EnemyTrack t = Tracks.Values.FirstOrDefault(v => v.ViewId == s.View); if (t == null) { PhotonView view = PhotonView.Find(s.View); EnemyHealth health = view ? view.GetComponent<EnemyHealth>() : null; if (health) t = Track(health); } if (t != null) Apply(t, s, damage); })) lastPacket = Time.unscaledTime;
-            return;
         }
         private void Apply(EnemyTrack t, EnemyState s, long damage)
         {
