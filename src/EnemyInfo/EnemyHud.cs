@@ -3,7 +3,7 @@ namespace Welvavia.REPO.EnemyInfo
 {
     internal sealed class EnemyHud
     {
-        private readonly Plugin plugin; private GUIStyle text,damageStyle;
+        private readonly Plugin plugin; private GUIStyle textStyle,damageStyle;
         internal EnemyHud(Plugin plugin){this.plugin=plugin;}
         private readonly Row[] rows=Enumerable.Range(0,32).Select(_=>new Row()).ToArray(); private float nextSelection; private EnemyTrack[] selected=Array.Empty<EnemyTrack>();
         internal void Update(EnemyRuntime runtime)
@@ -52,20 +52,20 @@ namespace Welvavia.REPO.EnemyInfo
         {
             if(Event.current.type!=EventType.Repaint)return;
             // Created lazily because GUI.skin is only usable inside OnGUI.
-            if(text==null){text=new GUIStyle(GUI.skin.label){alignment=TextAnchor.MiddleCenter,richText=false,wordWrap=false,fontStyle=FontStyle.Bold};damageStyle=new GUIStyle(text);}
+            if(textStyle==null){textStyle=new GUIStyle(GUI.skin.label){alignment=TextAnchor.MiddleCenter,richText=false,wordWrap=false,fontStyle=FontStyle.Bold};damageStyle=new GUIStyle(textStyle);}
             // Size is relative to a height of 1080, clamped to 0.6–2: 2160 gives 2 and 720 gives
             // about 0.67.
-            Color oldColor=GUI.color;int oldDepth=GUI.depth;GUI.depth=-100;try{float scale=plugin.Scale.Value*Mathf.Clamp(Screen.height/1080f,.6f,2f);text.fontSize=Mathf.RoundToInt(15*scale);damageStyle.fontSize=Mathf.RoundToInt(22*scale);
+            Color oldColor=GUI.color;int oldDepth=GUI.depth;GUI.depth=-100;try{float scale=plugin.Scale.Value*Mathf.Clamp(Screen.height/1080f,.6f,2f);textStyle.fontSize=Mathf.RoundToInt(15*scale);damageStyle.fontSize=Mathf.RoundToInt(22*scale);
                 foreach(Row item in rows) if(item.Visible){EnemyTrack track=item.Track;float width=150*scale,x=item.Point.x-width/2,y=item.Point.y;
                     if(plugin.Show.Value&&track.Health&&track.Health.gameObject.activeInHierarchy&&!track.Dead&&(plugin.Always.Value||track.VisibleUntil>Time.unscaledTime))
                     {
-                        if(plugin.Names.Value)Label(new Rect(x-50*scale,y-24*scale,width+100*scale,22*scale),item.Name,text,plugin.TextColor.Value);
+                        if(plugin.Names.Value)Label(new Rect(x-50*scale,y-24*scale,width+100*scale,22*scale),item.Name,textStyle,plugin.TextColor.Value);
                         if(plugin.Mode.Value!=HealthDisplay.NurZahlen){GUI.color=new Color(.03f,.04f,.06f,.9f);GUI.DrawTexture(new Rect(x,y,width,12*scale),Texture2D.whiteTexture);
                         // Max(1, Max) prevents division by zero when Max is 0.
                         if(item.Known){float ratio=Mathf.Clamp01(item.Hp/(float)Math.Max(1,item.Max));GUI.color=ratio<.3f?plugin.LowColor.Value:plugin.BarColor.Value;GUI.DrawTexture(new Rect(x+scale,y+scale,(width-2*scale)*ratio,10*scale),Texture2D.whiteTexture);}}
                         // Numbers are also shown in bar-only mode while HP is unknown, so "? / ?"
                         // replaces an empty bar.
-                        if(plugin.Mode.Value!=HealthDisplay.NurBalken||!item.Known)Label(new Rect(x,y+12*scale,width,24*scale),item.HealthText,text,plugin.TextColor.Value);
+                        if(plugin.Mode.Value!=HealthDisplay.NurBalken||!item.Known)Label(new Rect(x,y+12*scale,width,24*scale),item.HealthText,textStyle,plugin.TextColor.Value);
                     }
                     // The number rises up to 25*scale as it ages and fades during its last 0.3 s;
                     // at 0.15 s left, alpha is halved.
