@@ -92,7 +92,8 @@ public sealed class Session : IDisposable
     private static string OwnToken => (string)PhotonNetwork.LocalPlayer.CustomProperties[Capability] ?? "";
     private static string Scope => OwnToken.Contains('|') ? OwnToken[..OwnToken.LastIndexOf('|')] : "";
 
-    private static string Announce(int actor)
+    /// <summary>Another player's compatible plug-in announces a new token in this player's scope.</summary>
+    public static string Announce(int actor)
     {
         string token = Scope + "|" + Guid.NewGuid().ToString("N");
         PhotonNetwork.CurrentRoom.Players[actor].SetCustomProperties(new Hashtable { [Capability] = token });

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ExitGames.Client.Photon;
 using Photon.Pun;
 using Photon.Realtime;
 using UnityEngine;
@@ -56,8 +55,7 @@ public class Rules : World
         Game.Wait(.3f);
         Assert.Equal(new[] { 32, 32, 6 }, PhotonNetwork.Sent.Select(sent => Rows(sent).Length));
         PhotonNetwork.Sent.Clear();
-        string own = (string)PhotonNetwork.LocalPlayer.CustomProperties[Session.Capability];
-        PhotonNetwork.CurrentRoom.Players[2].SetCustomProperties(new Hashtable { [Session.Capability] = own[..own.IndexOf('|')] + "|" + Guid.NewGuid().ToString("N") });
+        Session.Announce(2);
         Game.Wait(.3f);
         Assert.Equal(new[] { 32, 32, 6 }, PhotonNetwork.Sent.Select(sent => Rows(sent).Length));
         Assert.All(PhotonNetwork.Sent, sent => Assert.Equal(new[] { 2 }, sent.Targets));
